@@ -2,7 +2,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Reflection;
 
-using Torritix.Obviria.FrameworkCore.Verification;
 using Torritix.Obviria.ServiceShell.Core.Configuration;
 
 namespace Torritix.Obviria.ServiceShell.Core

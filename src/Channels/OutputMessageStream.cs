@@ -39,6 +39,13 @@ namespace Torritix.Obviria.ServiceShell.Core.Channels
 		public override void Flush()
 		{
 			WriteBlock(_Writer);
+
+			// A message that filled its last block exactly gets an empty short block to end it.
+			if (_EndsWithNominalBlock)
+			{
+				new BlockHeader(0, Block.Length).Write(_Writer);
+				_EndsWithNominalBlock = false;
+			}
 		}
 
 		public override int Read(byte[] buffer, int offset, int count)
@@ -59,8 +66,7 @@ namespace Torritix.Obviria.ServiceShell.Core.Channels
 				count -= copyCount;
 				offset += copyCount;
 
-				// A full block is written at once, so a message that fills its last block exactly
-				// ends with a nominal block and no short terminator unless more data is flushed.
+				// A full block is written at once; Flush ends the message after it.
 				if (BlockIndex == blockSize)
 				{
 					WriteBlock(_Writer);
@@ -78,8 +84,12 @@ namespace Torritix.Obviria.ServiceShell.Core.Channels
 				writer.Write(Block, 0, BlockIndex);
 
 				InnerPosition += BlockIndex;
+				_EndsWithNominalBlock = blockHeader.Type == BlockType.NominalLength;
 				BlockIndex = 0;
 			}
 		}
+
+		private readonly BinaryWriter _Writer;
+		private bool _EndsWithNominalBlock;
 	}
 }

@@ -1,0 +1,62 @@
+using System.IO;
+using System.Linq;
+using Torritix.Obviria.ServiceShell.Core.Channels;
+using Xunit;
+
+namespace Torritix.Obviria.ServiceShell.Core.Tests
+{
+	public class FramingTests
+	{
+		private static byte[] RoundTrip(byte[] message, int trailingBytes = 0)
+		{
+			var wire = new MemoryStream();
+			using (var output = new OutputMessageStream(null, wire, leaveOpen: true))
+			{
+				output.Write(message, 0, message.Length);
+				output.Flush();
+				output.Flush();
+			}
+			wire.Write(new byte[trailingBytes], 0, trailingBytes);
+			wire.Position = 0;
+
+			using (var input = new InputMessageStream(null, wire, leaveOpen: true))
+			{
+				var read = new MemoryStream();
+				input.CopyTo(read);
+				Assert.Equal(trailingBytes, wire.Length - wire.Position);
+				return read.ToArray();
+			}
+		}
+
+		[Fact]
+		public void MessagesCrossBlockBoundariesAndEndOnOne()
+		{
+			byte[] across = Enumerable.Range(0, 4096 + 100).Select(i => (byte)i).ToArray();
+			Assert.Equal(across, RoundTrip(across, trailingBytes: 3));
+			// A message that fills its blocks exactly still ends before what follows it.
+			byte[] exact = Enumerable.Range(0, 2 * 4096).Select(i => (byte)(i * 7)).ToArray();
+			Assert.Equal(exact, RoundTrip(exact, trailingBytes: 3));
+		}
+
+		[Fact]
+		public void BadBlockTypeIsAnInvalidMessage()
+		{
+			using (var input = new InputMessageStream(null, new MemoryStream(new byte[] { 9, 0, 0 })))
+				Assert.Throws<InvalidMessageException>(() => input.ReadByte());
+		}
+
+		[Fact]
+		public void DisposingAMessageStreamReleasesItsMessageLock()
+		{
+			var context = new MessageSynchronizationContext();
+			using (new OutputMessageStream(context.Lock(), new MemoryStream()))
+			{
+			}
+			// The slot is free again, so a second lock does not block.
+			using (new InputMessageStream(context.Lock(), new MemoryStream()))
+			{
+			}
+			context.Dispose();
+		}
+	}
+}
