@@ -89,7 +89,7 @@ namespace Torritix.Obviria.ServiceShell.Core
 		{
 			// Adds whatever was supplied to the matching constructor, which can be null when the
 			// behavior was built dispatch-only.
-			clientRuntime.ClientMessageInspectors.Add(_ClientMessageInspector);
+			clientRuntime.MessageInspectors.Add(_ClientMessageInspector);
 		}
 	} // sealed class MessageInspectorBehavior : IEndpointBehavior
 }

@@ -43,10 +43,10 @@ namespace Torritix.Obviria.ServiceShell.Core.Channels.ValidatedNamedPipe {
         public static readonly ValidatedNamedPipeTransportBindingElement DefaultTransportBindingElement = new ValidatedNamedPipeTransportBindingElement();
 
         /// <summary>
-        /// Each binding gets its own clone, so the setters below never change the shared static
-        /// defaults that every new instance copies from.
+        /// Each binding gets its own encoder element, a new one like the default, since Mono's
+        /// binary encoder element cannot be cloned.
         /// </summary>
-        private readonly MessageEncodingBindingElement _EncodingBindingElement = (MessageEncodingBindingElement)DefaultEncodingBindingElement.Clone();
+        private readonly MessageEncodingBindingElement _EncodingBindingElement = new BinaryMessageEncodingBindingElement();
 
         /// <summary>
         /// The transport element is cloned for the same reason. TransferMode, MaxBufferPoolSize and

@@ -56,6 +56,10 @@ namespace Torritix.Obviria.ServiceShell.Core.Channels.ValidatedNamedPipe
             LocalAddress = new EndpointAddress(channelListener.Uri);
         }
 
+        // Mono's ChannelBase leaves these to the channel; they are the factory's or listener's.
+        protected override TimeSpan DefaultCloseTimeout => ((IDefaultCommunicationTimeouts)Manager).CloseTimeout;
+        protected override TimeSpan DefaultOpenTimeout => ((IDefaultCommunicationTimeouts)Manager).OpenTimeout;
+
         protected override void OnAbort()
         {
             _Channel.Dispose();

@@ -40,6 +40,10 @@ namespace Torritix.Obviria.ServiceShell.Core.Channels.ValidatedNamedPipe
             Via = via;
         }
 
+        // Mono's ChannelBase leaves these to the channel; they are the factory's or listener's.
+        protected override TimeSpan DefaultCloseTimeout => ((IDefaultCommunicationTimeouts)Manager).CloseTimeout;
+        protected override TimeSpan DefaultOpenTimeout => ((IDefaultCommunicationTimeouts)Manager).OpenTimeout;
+
         protected override void OnAbort()
         {
             _Channel.Dispose();
