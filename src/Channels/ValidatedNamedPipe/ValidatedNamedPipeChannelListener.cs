@@ -30,6 +30,7 @@ namespace Torritix.Obviria.ServiceShell.Core.Channels.ValidatedNamedPipe
 		private readonly ConcurrentQueue<Connection> _Connections = new ConcurrentQueue<Connection>();
 		private readonly SemaphoreSlim _ConnectionCount = new SemaphoreSlim(0);
 		private readonly CancellationTokenSource _Closed = new CancellationTokenSource();
+		private readonly ConcurrentDictionary<NamedPipeServerStream, bool> _Pipes = new ConcurrentDictionary<NamedPipeServerStream, bool>();
 		private Mutex _ListenerMutex;
 		private NamedPipeServerStream _WaitingPipe;
 
@@ -123,6 +124,9 @@ namespace Torritix.Obviria.ServiceShell.Core.Channels.ValidatedNamedPipe
 			}
 
 			Volatile.Read(ref _WaitingPipe)?.Dispose();
+			// Every connection ends with the listener, also one whose channel the host dropped.
+			foreach (NamedPipeServerStream pipe in _Pipes.Keys)
+				pipe.Dispose();
 			while (_Connections.TryDequeue(out Connection connection))
 				connection.Pipe.Dispose();
 			_ListenerMutex?.Dispose();
@@ -216,6 +220,11 @@ namespace Torritix.Obviria.ServiceShell.Core.Channels.ValidatedNamedPipe
 						_Logger.Warn($"Accepting a connection on '{Uri}' failed [{exception.GetType().Name}: {exception.Message}].");
 					continue;
 				}
+
+				foreach (NamedPipeServerStream connectedPipe in _Pipes.Keys)
+					if (!connectedPipe.IsConnected)
+						_Pipes.TryRemove(connectedPipe, out _);
+				_Pipes.TryAdd(pipe, true);
 
 				var connection = new Connection { Pipe = pipe };
 				try {
