@@ -50,7 +50,7 @@ namespace Torritix.Obviria.ServiceShell.Core.Tests
 				Assert.IsNotType<CalculatorService>(first);
 
 				// A fault that the module answers with is no dead connection: the contract stays.
-				Assert.Throws<System.ServiceModel.FaultException>(() => invoker.Invoke(calculator => calculator.Divide(1, 0)));
+				Assert.ThrowsAny<System.ServiceModel.FaultException>(() => invoker.Invoke(calculator => calculator.Divide(1, 0)));
 				invoker.Invoke(calculator => (second = calculator).Divide(1, 1));
 				Assert.Same(first, second);
 			}

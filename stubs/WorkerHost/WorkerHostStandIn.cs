@@ -9,6 +9,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.ServiceModel;
+using System.ServiceModel.Description;
 using Torritix.Obviria.Configuration;
 using Torritix.Obviria.ServiceShell.Core;
 
@@ -103,8 +104,15 @@ namespace Torritix.Obviria.ServiceShell.StandIn
 			Stop();
 		}
 
+		/// <summary>
+		/// A service's faults reach the caller with their own message.
+		/// </summary>
 		private void Open(ServiceHost host)
 		{
+			var debugBehavior = host.Description.Behaviors.Find<ServiceDebugBehavior>();
+			if (debugBehavior == null)
+				host.Description.Behaviors.Add(debugBehavior = new ServiceDebugBehavior());
+			debugBehavior.IncludeExceptionDetailInFaults = true;
 			_Hosts.Add(host);
 			host.Open();
 		}
