@@ -43,7 +43,8 @@ namespace Torritix.Obviria.ServiceShell.Core.Channels.ValidatedNamedPipe {
         public static readonly ValidatedNamedPipeTransportBindingElement DefaultTransportBindingElement = new ValidatedNamedPipeTransportBindingElement();
 
         /// <summary>
-        /// Each binding gets its own encoder element, a new one like the default, since Mono's
+        /// Each binding gets its own element, so the setters below never change the shared static
+        /// defaults that every new instance copies from; a new one like the default, since Mono's
         /// binary encoder element cannot be cloned.
         /// </summary>
         private readonly MessageEncodingBindingElement _EncodingBindingElement = new BinaryMessageEncodingBindingElement();

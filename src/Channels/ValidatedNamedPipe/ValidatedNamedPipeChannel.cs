@@ -103,8 +103,11 @@ namespace Torritix.Obviria.ServiceShell.Core.Channels.ValidatedNamedPipe
 					var message = new MemoryStream();
 					byte[] buffer = _BufferManager.TakeBuffer(4096);
 					try {
-						using (var input = new InputMessageStream(synchronizationReleaser, PipeStream, leaveOpen: true))
-							input.CopyTo(message, buffer.Length);
+						using (var input = new InputMessageStream(synchronizationReleaser, PipeStream, leaveOpen: true)) {
+							int count;
+							while ((count = input.Read(buffer, 0, buffer.Length)) > 0)
+								message.Write(buffer, 0, count);
+						}
 					}
 					finally {
 						_BufferManager.ReturnBuffer(buffer);
