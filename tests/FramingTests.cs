@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Torritix.Obviria.ServiceShell.Core.Channels;
 using Xunit;
 
@@ -52,11 +53,9 @@ namespace Torritix.Obviria.ServiceShell.Core.Tests
 			using (new OutputMessageStream(context.Lock(), new MemoryStream()))
 			{
 			}
-			// The slot is free again, so a second lock does not block.
-			using (new InputMessageStream(context.Lock(), new MemoryStream()))
-			{
-			}
-			context.Dispose();
+			// The slot is free again, so a second lock does not block, nor does the context's disposal.
+			Assert.True(Task.Run(() => new InputMessageStream(context.Lock(), new MemoryStream()).Dispose()).Wait(5000));
+			Assert.True(Task.Run(() => context.Dispose()).Wait(5000));
 		}
 	}
 }
