@@ -22,8 +22,8 @@ namespace Torritix.Obviria.ServiceShell.Core
 		}
 
 		/// <summary>
-		/// Opens a channel for the contract; the contract is null when the module has no endpoint
-		/// for it. Disposing the result closes the channel.
+		/// Creates a channel for the contract, which opens on its first call; the contract is null
+		/// when the module has no endpoint for it. Disposing the result closes the channel.
 		/// </summary>
 		public IDisposable Create<T>(out T contract)
 		{
@@ -45,7 +45,6 @@ namespace Torritix.Obviria.ServiceShell.Core
 			try
 			{
 				channel = channelFactory.CreateChannel();
-				((IClientChannel)channel).Open();
 			}
 			catch
 			{

@@ -70,6 +70,20 @@ namespace Torritix.Obviria.ServiceShell.Core.Tests
 		}
 
 		[Fact]
+		public void AfterTheWorkerHostStopsANewInvokerWakesItAgainAndSucceeds()
+		{
+			using (new ActivatorStandIn(_WorkerHost))
+			{
+				using (var invoker = new ResilientServiceInvoker<ICalculatorService>(Module))
+					Assert.Equal(5, invoker.Invoke(calculator => calculator.Divide(10, 2)));
+				_WorkerHost.Stop();
+				using (var invoker = new ResilientServiceInvoker<ICalculatorService>(Module))
+					Assert.Equal(4, invoker.Invoke(calculator => calculator.Divide(8, 2)));
+				Assert.True(_WorkerHost.IsRunning);
+			}
+		}
+
+		[Fact]
 		public void AnAdvancedPersistedGenerationDropsTheCachedContract()
 		{
 			using (new ActivatorStandIn(_WorkerHost))
