@@ -41,14 +41,13 @@ namespace Torritix.Obviria.ServiceShell.Core
 			});
 
 			var channelFactory = new ChannelFactory<T>(bindingEndpoint.Binding, new EndpointAddress(bindingEndpoint.EndpointAddress));
-			var channel = default(T);
+			T channel;
 			try
 			{
 				channel = channelFactory.CreateChannel();
 			}
 			catch
 			{
-				((IClientChannel)channel)?.Abort();
 				channelFactory.Abort();
 				throw;
 			}
