@@ -22,8 +22,8 @@ namespace Torritix.Obviria.ServiceShell.Core
 		}
 
 		/// <summary>
-		/// Creates a channel for the contract, which opens on its first call; the contract is null
-		/// when the module has no endpoint for it. Disposing the result closes the channel.
+		/// Opens a channel for the contract; the contract is null when the module has no endpoint
+		/// for it. Disposing the result closes the channel.
 		/// </summary>
 		public IDisposable Create<T>(out T contract)
 		{
@@ -41,13 +41,15 @@ namespace Torritix.Obviria.ServiceShell.Core
 			});
 
 			var channelFactory = new ChannelFactory<T>(bindingEndpoint.Binding, new EndpointAddress(bindingEndpoint.EndpointAddress));
-			T channel;
+			var channel = default(T);
 			try
 			{
 				channel = channelFactory.CreateChannel();
+				((IClientChannel)channel).Open();
 			}
 			catch
 			{
+				((IClientChannel)channel)?.Abort();
 				channelFactory.Abort();
 				throw;
 			}

@@ -25,14 +25,29 @@ namespace Torritix.Obviria.ServiceShell.Core
 		public static int PoolGeneration => Volatile.Read(ref _PoolGeneration);
 
 		/// <summary>
-		/// The module's factory, made when there is none yet; null when it cannot be made.
+		/// The module's factory, made when there is none yet or its worker host no longer listens;
+		/// null when it cannot be made.
 		/// </summary>
 		public static IServiceFactory Get(string moduleName)
 		{
+			bool workerHostStopped = false;
 			lock (_Sync)
 			{
 				if (_Factories.TryGetValue(moduleName, out IServiceFactory factory))
-					return(factory);
+				{
+					if (!(factory is RemoteServiceFactory) || WorkerHostActivation.IsModuleContainerEndpointListening())
+						return(factory);
+					// The worker host has stopped since the factory was made: the factory is made
+					// again below, which wakes the worker host.
+					_Factories.Remove(moduleName);
+					Interlocked.Increment(ref _PoolGeneration);
+					workerHostStopped = true;
+				}
+			}
+			if (workerHostStopped)
+			{
+				_Logger.Info($"ServiceFactoryPool: factory of '{moduleName}' dropped, its worker host is not listening.");
+				WorkerHostActivation.ClearBaselineWorkerPipeReady();
 			}
 
 			IServiceFactory created = Create(moduleName);

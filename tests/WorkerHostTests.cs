@@ -57,6 +57,20 @@ namespace Torritix.Obviria.ServiceShell.Core.Tests
 		}
 
 		[Fact]
+		public void CallsAtOnceOnANewInvokerEachGetTheirOwnResult()
+		{
+			using (new ActivatorStandIn(_WorkerHost))
+			using (var invoker = new ResilientServiceInvoker<ICalculatorService>(Module))
+			{
+				var results = new int[16];
+				Parallel.For(0, results.Length, new ParallelOptions { MaxDegreeOfParallelism = 4 },
+					i => results[i] = invoker.Invoke(calculator => calculator.Divide(i * 3, 3)));
+				for (int i = 0; i < results.Length; i++)
+					Assert.Equal(i, results[i]);
+			}
+		}
+
+		[Fact]
 		public void AfterTheWorkerHostStopsTheNextCallWakesItAgainAndSucceeds()
 		{
 			using (new ActivatorStandIn(_WorkerHost))
