@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -10,7 +11,8 @@ namespace Torritix.Obviria.ServiceShell.Core.Tests
 	{
 		private static byte[] RoundTrip(byte[] message, int trailingBytes = 0)
 		{
-			var wire = new MemoryStream();
+			// Like a pipe, the wire may hand out less of a block than a read asks for.
+			var wire = new ShortReadStream();
 			using (var output = new OutputMessageStream(null, wire, leaveOpen: true))
 			{
 				output.Write(message, 0, message.Length);
@@ -27,6 +29,11 @@ namespace Torritix.Obviria.ServiceShell.Core.Tests
 				Assert.Equal(trailingBytes, wire.Length - wire.Position);
 				return read.ToArray();
 			}
+		}
+
+		private sealed class ShortReadStream : MemoryStream
+		{
+			public override int Read(byte[] buffer, int offset, int count) => base.Read(buffer, offset, Math.Min(count, 1000));
 		}
 
 		[Fact]

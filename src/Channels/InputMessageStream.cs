@@ -88,9 +88,14 @@ namespace Torritix.Obviria.ServiceShell.Core.Channels
 		{
 			var blockHeader = BlockHeader.Read(reader, Block.Length);
 
-			// A single Read may return fewer bytes than asked on a pipe; any shortfall is treated
-			// as a malformed message rather than retried.
-			var actualLength = reader.Read(Block, 0, blockHeader.Length);
+			// A single Read may return fewer bytes than asked on a pipe, so reading goes on until the
+			// block is complete; only a stream that ends first makes a malformed message.
+			var actualLength = 0;
+			int readLength;
+			while (actualLength < blockHeader.Length && (readLength = reader.Read(Block, actualLength, blockHeader.Length - actualLength)) > 0)
+			{
+				actualLength += readLength;
+			}
 			if (actualLength != blockHeader.Length)
 			{
 				throw new InvalidMessageException($"Expected message block length {blockHeader.Length} does not match actually read amount of data {actualLength}");
