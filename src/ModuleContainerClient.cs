@@ -188,8 +188,8 @@ namespace Torritix.Obviria.ServiceShell.Core
 
         public void Dispose()
         {
-            // Disposes only the inner channel and swallows any exception from it.
-            try { (this.Channel as global::System.ServiceModel.IClientChannel)?.Dispose(); } catch { }
+            // Closes the channel and the channel factory; a close that fails aborts both.
+            try { Close(); ChannelFactory.Close(); } catch { Abort(); ChannelFactory.Abort(); }
         }
     }
 }

@@ -204,13 +204,16 @@ namespace Torritix.Obviria.ServiceShell.Core.Tests
 		public void TheModuleContainerClientFindsARegisteredModuleByNameAndByGuid()
 		{
 			_WorkerHost.Start();
-			using (var client = new ModuleContainerClient())
+			var client = new ModuleContainerClient();
+			using (client)
 			{
 				ServiceFactoryDescriptor byName = client.Request(Module);
 				Assert.Contains(typeof(ICalculatorService).FullName, byName.TypeToEndpointMap.Keys);
 				Assert.Equal(byName.Token, client.Request(new Guid("5b0c7f4e-2d41-4c8a-9a3e-6f1d2b7c8e90")).Token);
 				Assert.Null(client.Request("NoSuchModule"));
 			}
+			// Disposing the client closes its channel factory too.
+			Assert.Equal(System.ServiceModel.CommunicationState.Closed, client.ChannelFactory.State);
 			Assert.Null(ModuleContainerClient.RequestDescriptorOnce(" "));
 			Assert.NotNull(ModuleContainerClient.RequestDescriptorOnce(Module));
 		}
