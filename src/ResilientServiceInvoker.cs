@@ -51,13 +51,13 @@ namespace Torritix.Obviria.ServiceShell.Core
                 throw new ArgumentNullException("action");
             }
 
-            EnsureContract();
+            TContract contract = EnsureContract();
             try
             {
                 DateTime started = DateTime.UtcNow;
-                // The action runs outside _Sync, so another thread can replace _Contract while
-                // this call is using it.
-                TResult result = action(_Contract);
+                // The action runs outside _Sync on the contract taken under it, so another thread
+                // that replaces _Contract meanwhile does not change the contract of this call.
+                TResult result = action(contract);
                 double elapsedMs = (DateTime.UtcNow - started).TotalMilliseconds;
                 if (elapsedMs >= SlowCallThresholdMs)
                 {
@@ -164,7 +164,7 @@ namespace Torritix.Obviria.ServiceShell.Core
             }
         }
 
-        private void EnsureContract()
+        private TContract EnsureContract()
         {
             // Apply any queued background invalidation before checking generation.
             // This ensures callers that are not mid-Get never pay the lock cost.
@@ -185,7 +185,7 @@ namespace Torritix.Obviria.ServiceShell.Core
                 {
                     if (_CachedPoolGeneration == currentGeneration)
                     {
-                        return;
+                        return _Contract;
                     }
                     _Logger.Info($"[{_ModuleName}] Pool generation advanced " +
                         $"({_CachedPoolGeneration} → {currentGeneration}) — discarding stale {typeof(TContract).Name} contract.");
@@ -219,6 +219,7 @@ namespace Torritix.Obviria.ServiceShell.Core
                 // The generation is read again here, not reused from currentGeneration, so an
                 // advance during setup still counts as current.
                 _CachedPoolGeneration = ServiceFactoryPool.PoolGeneration;
+                return _Contract;
             }
         }
 
