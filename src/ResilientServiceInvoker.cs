@@ -216,9 +216,9 @@ namespace Torritix.Obviria.ServiceShell.Core
                     _Logger.Error($"[{_ModuleName}] IServiceFactory.Create returned null {typeof(TContract).Name} — factory descriptor may be stale.");
                     throw new InvalidOperationException("Unable to retrieve " + typeof(TContract).Name + " for module name " + _ModuleName);
                 }
-                // The generation is read again here, not reused from currentGeneration, so an
-                // advance during setup still counts as current.
-                _CachedPoolGeneration = ServiceFactoryPool.PoolGeneration;
+                // This is the generation read before the factory was fetched, so an advance during
+                // setup marks this contract as stale.
+                _CachedPoolGeneration = currentGeneration;
                 return _Contract;
             }
         }

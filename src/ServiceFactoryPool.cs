@@ -91,6 +91,9 @@ namespace Torritix.Obviria.ServiceShell.Core
 			{
 				FactoryInvalidationMonitor.ApplyLazyPoolInvalidationIfNeeded(ref _LastSeenInvalidationGeneration, () =>
 				{
+					// An empty pool drops nothing, so its generation stays.
+					if (_Factories.Count == 0)
+						return;
 					_Factories.Clear();
 					Interlocked.Increment(ref _PoolGeneration);
 				});
