@@ -29,7 +29,7 @@ namespace Torritix.Obviria.ServiceShell.Core.Triggers
 
     public override bool Activate(ServiceController serviceController, TimeSpan timeout)
     {
-      var statusReady = new ManualResetEvent(false);
+      using var statusReady = new ManualResetEvent(false);
 
       // Use blocking connection to trigger as atomic start.
       using (var pipe = new NamedPipeClientStream(
@@ -39,7 +39,7 @@ namespace Torritix.Obviria.ServiceShell.Core.Triggers
         ))
       {
         // The wait starts before the pipe connection so a fast start to Running is still observed.
-        // A ServiceProcess timeout is caught so the event is still set.
+        // A ServiceProcess timeout is caught, and the event is set however the wait ends.
         Task.Factory.StartNew(() =>
           {
             try
@@ -47,7 +47,7 @@ namespace Torritix.Obviria.ServiceShell.Core.Triggers
               serviceController.WaitForStatus(ServiceControllerStatus.Running, timeout);				
             }
             catch (System.ServiceProcess.TimeoutException) { }
-            statusReady.Set();
+            finally { statusReady.Set(); }
           },
           TaskCreationOptions.LongRunning
         );
@@ -73,10 +73,11 @@ namespace Torritix.Obviria.ServiceShell.Core.Triggers
       using (var serviceController = new ServiceController(serviceName))
       using (var hPipeName = new HGlobalString(PIPE_NAME))
       {
-        // cbData is the byte size of the unmanaged pipe-name buffer that pData points to.
+        // A named pipe trigger takes the pipe name as a string; cbData is the byte size of the
+        // unmanaged pipe-name buffer that pData points to.
         var dataItem = new SERVICE_TRIGGER_SPECIFIC_DATA_ITEM
         {
-          dwDataType = SERVICE_TRIGGER_DATA_TYPES.BINARY,
+          dwDataType = SERVICE_TRIGGER_DATA_TYPES.STRING,
           cbData     = (uint)hPipeName.Size,
           pData      = hPipeName.Pointer,
         };
