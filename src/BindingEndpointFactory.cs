@@ -81,13 +81,13 @@ namespace Torritix.Obviria.ServiceShell.Core
 		{
 			// The transport comes from global configuration; any value outside the three known
 			// modes throws.
-			var objBinding = (Binding)(CommonCfg.BindingMode switch
+			var objBinding = CommonCfg.BindingMode switch
 			{
 				BindingMode.NetTcpBinding => CreateNetTcp(bindingBehavior),
 				BindingMode.NetNamedPipeBinding => CreateNetNamedPipe(bindingBehavior),
 				BindingMode.ValidatedNamedPipeBinding => CreateValidatedNamedPipe(bindingBehavior),
 				_ => throw new ArgumentOutOfRangeException("BindingMode"),
-			});
+			};
 
             // Runs after the size limits are applied, so the callback can override them.
             fnConfigure?.Invoke(objBinding);

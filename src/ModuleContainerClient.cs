@@ -24,7 +24,7 @@ namespace Torritix.Obviria.ServiceShell.Core
         private const int RegistrationOperationTimeoutSeconds = 130;
         private const int BaselineRegistrationOpenTimeoutSeconds = 20;
         private const int BaselineRegistrationOperationTimeoutSeconds = 30;
-        private static readonly Logger.ILog _Logger = Logger.LogManager.GetLogger(typeof(ModuleContainerClient));
+        private static readonly ILog _Logger = LogManager.GetLogger(typeof(ModuleContainerClient));
 
         /// <summary>
         /// The public constructor uses probe timeouts, the same as CreateProbeClient.
@@ -153,14 +153,14 @@ namespace Torritix.Obviria.ServiceShell.Core
         /// </summary>
         internal bool TryOpenEndpoint()
         {
-            global::System.ServiceModel.IClientChannel channel = null;
+            IClientChannel channel = null;
             try
             {
                 // Reading Channel creates the inner channel lazily; it is cast so it can be
                 // opened, closed and aborted directly.
-                channel = (global::System.ServiceModel.IClientChannel)this.Channel;
+                channel = (IClientChannel)Channel;
                 channel.Open();
-                if (channel.State == global::System.ServiceModel.CommunicationState.Opened)
+                if (channel.State == CommunicationState.Opened)
                 {
                     channel.Close();
                     return true;
@@ -171,7 +171,7 @@ namespace Torritix.Obviria.ServiceShell.Core
             }
             catch (Exception exc)
             {
-                _Logger.Debug($"ModuleContainerClient.TryOpenEndpoint: endpoint not reachable (address={this.Endpoint?.Address?.Uri}) " +
+                _Logger.Debug($"ModuleContainerClient.TryOpenEndpoint: endpoint not reachable (address={Endpoint?.Address?.Uri}) " +
                     $"[{exc.GetType().Name}: {exc.Message}].");
                 return false;
             }
@@ -179,7 +179,7 @@ namespace Torritix.Obviria.ServiceShell.Core
             {
                 // Anything other than a clean close, including a fault or an open that threw, ends
                 // in Abort so the channel is not left half-open; errors from Abort are swallowed.
-                if (channel?.State != global::System.ServiceModel.CommunicationState.Closed)
+                if (channel?.State != CommunicationState.Closed)
                 {
                     try { channel?.Abort(); } catch { }
                 }

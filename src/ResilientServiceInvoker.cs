@@ -1,4 +1,5 @@
 using Torritix.Obviria.Logger;
+using Torritix.Obviria.ServiceShell.Core.Channels.ValidatedNamedPipe;
 using Torritix.Obviria.ServiceShell.ServiceModel;
 using System;
 using System.Diagnostics;
@@ -333,12 +334,12 @@ namespace Torritix.Obviria.ServiceShell.Core
         /// </summary>
         private static void ResetValidatedNamedPipeSecurityForRecovery()
         {
-            if (Torritix.Obviria.ServiceShell.Core.Channels.ValidatedNamedPipe.ValidatedNamedPipeSecurity.Initialized)
+            if (ValidatedNamedPipeSecurity.Initialized)
             {
                 _Logger.Info("ValidatedNamedPipeSecurity.Initialized reset to false before WCF recovery (prevents stale rolling-code framing after worker recycle).");
             }
             // Set unconditionally; the check above only decides whether to log it.
-            Torritix.Obviria.ServiceShell.Core.Channels.ValidatedNamedPipe.ValidatedNamedPipeSecurity.Initialized = false;
+            ValidatedNamedPipeSecurity.Initialized = false;
         }
     }
 }

@@ -43,7 +43,7 @@ namespace Torritix.Obviria.ServiceShell.Core
     public override int GetHashCode()
     {
       // A default value has a null path. It hashes to 0 and equals any other default value.
-      return (_PathName == null) ? (int)0 : _PathName.GetHashCode();
+      return (_PathName == null) ? 0 : _PathName.GetHashCode();
     }
 
     //---

@@ -29,8 +29,7 @@ namespace Torritix.Obviria.ServiceShell.Core.Channels.ValidatedNamedPipe {
         }
 
         public override bool Equals(object obj) {
-            if (obj is ClientProcessIdentity) {
-                var other = (ClientProcessIdentity)obj;
+            if (obj is ClientProcessIdentity other) {
                 return Equals(other);
             }
             return false;
