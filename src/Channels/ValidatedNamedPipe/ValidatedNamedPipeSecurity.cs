@@ -21,11 +21,11 @@ namespace Torritix.Obviria.ServiceShell.Core.Channels.ValidatedNamedPipe {
             var randomBytes = new byte[8];
             rng.GetBytes(randomBytes);
             // Any of the 2^64 values can come out here, including zero and negative numbers.
-            var initializationVetor = BitConverter.ToInt64(randomBytes, 0);
+            var initializationVector = BitConverter.ToInt64(randomBytes, 0);
             // The value is stored as its decimal string in a SecureString, and the plain long is
             // also returned to the caller, so both sides start from the same value.
-            InitialSequence = FrameworkCore.SecureStringUtil.ConvertStringToSecureString(initializationVetor.ToString());
-            return initializationVetor;
+            InitialSequence = FrameworkCore.SecureStringUtil.ConvertStringToSecureString(initializationVector.ToString());
+            return initializationVector;
         }
 
         /// <summary>
