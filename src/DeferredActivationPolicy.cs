@@ -2,6 +2,7 @@ using System;
 using System.Security.Principal;
 using Torritix.Obviria.Logger;
 using Torritix.Obviria.FrameworkCore.Storage;
+using Torritix.Obviria.ServiceShell.Core.Configuration;
 
 namespace Torritix.Obviria.ServiceShell.Core
 {
@@ -84,7 +85,7 @@ namespace Torritix.Obviria.ServiceShell.Core
 		public static string GetServiceRegistryProductVersion()
 		{
 			// Read for logging and comparison only; IsDeferredActivation never uses this path.
-			return(ReadProductVersionFromRegistry(@"HKLM\SOFTWARE\TORRITIX\UpdateService\Service"));
+			return(ReadProductVersionFromRegistry(GlobalCfg.ServiceRegistryPath));
 		}
 
 		public static string GetClientRegistryProductVersion()
@@ -119,8 +120,8 @@ namespace Torritix.Obviria.ServiceShell.Core
 		{
 			// The CommandUpdate client takes precedence over the Update client, and when neither
 			// value is present the default "1.0.0" is used, which counts as deferred.
-			return(ReadProductVersionFromRegistry(@"HKLM\SOFTWARE\Torritix\UpdateService\Clients\CommandUpdate\Preferences\Settings")
-				?? ReadProductVersionFromRegistry(@"HKLM\SOFTWARE\Torritix\UpdateService\Clients\Update\Preferences\Settings")
+			return(ReadProductVersionFromRegistry(GlobalCfg.CommandUpdateSettingsRegistryPath)
+				?? ReadProductVersionFromRegistry(GlobalCfg.TorritixUpdateSettingsRegistryPath)
 				?? DefaultProductVersion.ToString());
 		}
 

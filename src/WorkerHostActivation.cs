@@ -418,8 +418,8 @@ namespace Torritix.Obviria.ServiceShell.Core
         private static string GetEffectiveWakeCommand()
         {
             return ActivationPipeSettings.UseGuiIntent
-                ? "WAKE_GUI"
-                : "WAKE";
+                ? ActivationPipeSettings.WakeGuiCommand
+                : ActivationPipeSettings.WakeCommand;
         }
 
         /// <summary>Connects to the activator named pipe and sends <c>WAKE</c> or <c>WAKE_GUI</c>.</summary>
@@ -469,7 +469,7 @@ namespace Torritix.Obviria.ServiceShell.Core
                 }
             }
 
-            _Logger.Warn($"TryActivate: all {ActivationTryCount} activator pipe attempts failed (wake='{wakeCommand}', module='{moduleName ?? "(endpoint only)"}', pipe='Torritix.ServiceShell.Activator').");
+            _Logger.Warn($"TryActivate: all {ActivationTryCount} activator pipe attempts failed (wake='{wakeCommand}', module='{moduleName ?? "(endpoint only)"}', pipe='{ActivationPipeSettings.PipeName}').");
             return false;
         }
 
@@ -512,7 +512,7 @@ namespace Torritix.Obviria.ServiceShell.Core
                 }
             }
 
-            _Logger.Warn($"TryVerifyModuleContainerEndpoint: endpoint not reachable after {VerifyTryCount} probes (pipe='Torritix.ServiceShell.Activator').");
+            _Logger.Warn($"TryVerifyModuleContainerEndpoint: endpoint not reachable after {VerifyTryCount} probes (pipe='{ActivationPipeSettings.PipeName}').");
             return false;
         }
 
@@ -614,7 +614,7 @@ namespace Torritix.Obviria.ServiceShell.Core
 
                 using (var pipe = new NamedPipeClientStream(
                     ".",
-                    "Torritix.ServiceShell.Activator",
+                    ActivationPipeSettings.PipeName,
                     PipeDirection.InOut))
                 {
                     // Throws TimeoutException when the activator pipe does not accept within the
@@ -708,7 +708,7 @@ namespace Torritix.Obviria.ServiceShell.Core
         {
             return string.Equals(
                 NormalizeActivatorResponse(response),
-                "READY",
+                ActivationPipeSettings.ReadyResponse,
                 StringComparison.OrdinalIgnoreCase);
         }
 
@@ -716,7 +716,7 @@ namespace Torritix.Obviria.ServiceShell.Core
         {
             return string.Equals(
                 NormalizeActivatorResponse(response),
-                "FAILED",
+                ActivationPipeSettings.FailedResponse,
                 StringComparison.OrdinalIgnoreCase);
         }
     }
