@@ -11,7 +11,7 @@ namespace Torritix.Obviria.ServiceShell.Core.Channels
 		/// <summary>
 		/// Exposes the base class's protected TimeoutAction as a public member.
 		/// </summary>
-		public TimeoutControllerBase TimeoutAction(Action action)
+		public new TimeoutControllerBase TimeoutAction(Action action)
 		{
 			return base.TimeoutAction(action);
 		}
